@@ -108,7 +108,7 @@ internal static class FreezeMine
     /// Shift a vanilla effect color to a new hue: the color's brightness and alpha are kept, the
     /// target's hue and saturation (or full saturation) are taken over.
     /// </summary>
-    internal static Color Recolor(Color c, Color target, bool fullSaturation = false)
+    internal static Color Recolor(Color c, Color target, bool requireSaturation = false)
     {
         // Example with the default target (0.35, 0.75, 1), which has hue about 0.56 and saturation
         // 0.65: orange (1, 0.5, 0), with value 1, becomes (0.35, 0.75, 1). A darker (0.5, 0.25,
@@ -117,7 +117,7 @@ internal static class FreezeMine
         Color.RGBToHSV(target, out var hue, out var saturation, out _);
         // The last argument enables HDR, so a value above 1 from a bright effect color is kept
         // rather than clamped.
-        var recolored = Color.HSVToRGB(hue, fullSaturation ? 1f : saturation, value, true);
+        var recolored = Color.HSVToRGB(hue, requireSaturation ? 1f : saturation, value, true);
         recolored.a = c.a;
         return recolored;
     }
