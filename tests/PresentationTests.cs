@@ -23,18 +23,19 @@ public class PresentationTests : GameTest
     {
         var sparks = Host.Explosion.GetComponentsInChildren<ParticleSystem>(true)[0];
         var light = sparks.gameObject.GetComponent<Light>();
-        var material = sparks.gameObject.GetComponent<ParticleSystemRenderer>().sharedMaterial;
+        var renderer = sparks.gameObject.GetComponent<ParticleSystemRenderer>();
+        var material = renderer.sharedMaterial;
         Explode(PlantFreezeMine());
         Assert.True(Host.Explosion.IsPlaying);
         Assert.True(IsBlue(sparks.main.startColor.colorMin) && IsBlue(light.color));
-        Assert.True(IsBlue(sparks.gameObject.GetComponent<ParticleSystemRenderer>().sharedMaterial.GetColor("_Color")));
+        Assert.True(IsBlue(renderer.sharedMaterial.GetColor("_Color")));
         Assert.True(IsBlue(sparks.colorOverLifetime.color.gradient.colorKeys[0].color));
         Assert.False(Host.IceBurst.IsPlaying);
 
         Host.Explosion.ReturnToPool();
         Assert.Equal(new Color(1f, 0.5f, 0f), sparks.main.startColor.colorMin);
         Assert.Equal(new Color(1f, 0.6f, 0.2f), light.color);
-        Assert.Same(material, sparks.gameObject.GetComponent<ParticleSystemRenderer>().sharedMaterial);
+        Assert.Same(material, renderer.sharedMaterial);
 
         Host.SetConfig("ExtraIceBurst", "true");
         try
