@@ -352,6 +352,10 @@ internal static class CustomItemVisuals
                             - frame * (modelBounds.center * scale)
                             + CustomItemModel.ParseVector(item.ModelOffset.Value);
 
+        // Model materials are based on the first material of the renderer with the largest
+        // world-space bounds. They are made before the model, so if that fails no model is left
+        // behind: the caller only records it once it is returned.
+        var materials = GetModelMaterials(item, LargestRenderer(pistolRenderers).sharedMaterial);
         var instance = new GameObject(item.DisplayName + " Model");
         // Uses the first original renderer's layer, so cameras and culling treat the model like
         // the equipment it replaces.
@@ -362,9 +366,7 @@ internal static class CustomItemVisuals
         instance.transform.localScale = Vector3.one * scale;
         instance.AddComponent<MeshFilter>().sharedMesh = model;
         var renderer = instance.AddComponent<MeshRenderer>();
-        // Model materials are based on the first material of the renderer with the largest
-        // world-space bounds.
-        renderer.sharedMaterials = GetModelMaterials(item, LargestRenderer(pistolRenderers).sharedMaterial);
+        renderer.sharedMaterials = materials;
 
         Plugin.Log.LogInfo(
             $"{item}: custom model placed {where}. {item.BaseItem} size {pistolBounds.size}, " +
