@@ -301,19 +301,19 @@ internal static class CustomItemVisuals
     /// Shows the fitted custom model in place of the equipment's own renderers, which stay hidden
     /// while the look lasts.
     /// </summary>
-    private static void ShowCustomModel(Equipment equipment, List<Renderer> pistolRenderers, CustomItem item, Mesh model, ItemLook look)
+    private static void ShowCustomModel(Equipment equipment, List<Renderer> originalRenderers, CustomItem item, Mesh model, ItemLook look)
     {
-        var (instance, renderer) = CreateFittedModel(equipment.transform, pistolRenderers, item, model, "in hand");
+        var (instance, renderer) = CreateFittedModel(equipment.transform, originalRenderers, item, model, "in hand");
         look.Model = instance;
         look.ModelRenderer = renderer;
 
         // Hide the equipment's own renderers; the model replaces them.
-        foreach (var pistolRenderer in pistolRenderers)
+        foreach (var originalRenderer in originalRenderers)
         {
             // forceRenderingOff hides the renderer but leaves its `enabled` flag to the game,
             // which Tick reads to show or hide the model.
-            pistolRenderer.forceRenderingOff = true;
-            look.Hidden.Add(pistolRenderer);
+            originalRenderer.forceRenderingOff = true;
+            look.Hidden.Add(originalRenderer);
         }
     }
 
@@ -321,21 +321,21 @@ internal static class CustomItemVisuals
     /// Spawns the fitted custom model under <paramref name="root"/>: longest and flattest axes onto
     /// the original renderers' own, then the item's scale, rotation (degrees), offset and materials.
     /// </summary>
-    internal static (GameObject, MeshRenderer) CreateFittedModel(Transform root, List<Renderer> pistolRenderers, CustomItem item, Mesh model, string where)
+    internal static (GameObject, MeshRenderer) CreateFittedModel(Transform root, List<Renderer> originalRenderers, CustomItem item, Mesh model, string where)
     {
         // Measured in the root's local space, because the model becomes a child of root and its
         // position, rotation and scale are set in that space.
-        var pistolBounds = MeasureInLocalSpace(root, pistolRenderers);
+        var originalBounds = MeasureInLocalSpace(root, originalRenderers);
         var modelBounds = model.bounds;
 
         // Example: a model of size (0.1, 0.5, 2) gives longest axis z and flat axis y, the longer
         // of the remaining two.
         var (modelLong, modelFlat) = LongestTwoAxes(modelBounds.size);
-        var (pistolLong, pistolFlat) = LongestTwoAxes(pistolBounds.size);
+        var (originalLong, originalFlat) = LongestTwoAxes(originalBounds.size);
 
         // Turn the model so its longest and flattest axes point where the original's do, then
         // apply the rotation setting (degrees).
-        var frame = Quaternion.LookRotation(AxisVector(pistolLong), AxisVector(pistolFlat))
+        var frame = Quaternion.LookRotation(AxisVector(originalLong), AxisVector(originalFlat))
                     * Quaternion.Inverse(Quaternion.LookRotation(AxisVector(modelLong), AxisVector(modelFlat)))
                     * Quaternion.Euler(CustomItemModel.ParseVector(item.ModelRotation.Value));
 
@@ -345,21 +345,21 @@ internal static class CustomItemVisuals
         // Example: the original spans 0.3 along its longest axis and the turned model spans 2, so
         // with a scale setting of 1 the result is 0.15. The 1e-4 floor avoids dividing by zero for
         // a flat or empty mesh.
-        var scale = pistolBounds.size[pistolLong] / Mathf.Max(scaled[pistolLong], 1e-4f) * item.ModelScale.Value;
+        var scale = originalBounds.size[originalLong] / Mathf.Max(scaled[originalLong], 1e-4f) * item.ModelScale.Value;
 
         // Placement: bounds centers on top of each other, plus the offset setting.
-        var localPosition = pistolBounds.center
+        var localPosition = originalBounds.center
                             - frame * (modelBounds.center * scale)
                             + CustomItemModel.ParseVector(item.ModelOffset.Value);
 
         // Model materials are based on the first material of the renderer with the largest
         // world-space bounds. They are made before the model, so if that fails no model is left
         // behind: the caller only records it once it is returned.
-        var materials = GetModelMaterials(item, LargestRenderer(pistolRenderers).sharedMaterial);
+        var materials = GetModelMaterials(item, LargestRenderer(originalRenderers).sharedMaterial);
         var instance = new GameObject(item.DisplayName + " Model");
         // Uses the first original renderer's layer, so cameras and culling treat the model like
         // the equipment it replaces.
-        instance.layer = pistolRenderers[0].gameObject.layer;
+        instance.layer = originalRenderers[0].gameObject.layer;
         instance.transform.SetParent(root, false);
         instance.transform.localPosition = localPosition;
         instance.transform.localRotation = frame;
@@ -369,7 +369,7 @@ internal static class CustomItemVisuals
         renderer.sharedMaterials = materials;
 
         Plugin.Log.LogInfo(
-            $"{item}: custom model placed {where}. {item.BaseItem} size {pistolBounds.size}, " +
+            $"{item}: custom model placed {where}. {item.BaseItem} size {originalBounds.size}, " +
             $"model size {modelBounds.size}, scale {scale:0.###}.");
         return (instance, renderer);
     }
@@ -493,7 +493,7 @@ internal static class CustomItemVisuals
             Mathf.Abs(ax.z) + Mathf.Abs(ay.z) + Mathf.Abs(az.z));
     }
 
-    /// <summary>A copy of the material with the pistol's color replaced by the item's (shared, cached).</summary>
+    /// <summary>A copy of the material with the original's color replaced by the item's (shared, cached).</summary>
     internal static Material GetTintMaterial(Material original, Color color)
     {
         // Empty material slots stay empty, so the tinted array lines up with the original one.
@@ -513,12 +513,12 @@ internal static class CustomItemVisuals
     }
 
     /// <summary>
-    /// The custom model's materials: the pistol's shader with the file's own texture and color.
-    /// TintModel off skips the tint (model stays as authored). Cached per item + pistol material.
+    /// The custom model's materials: the original's shader with the file's own texture and color.
+    /// TintModel off skips the tint (model stays as authored). Cached per item + original material.
     /// </summary>
-    private static Material[] GetModelMaterials(CustomItem item, Material pistolMaterial)
+    private static Material[] GetModelMaterials(CustomItem item, Material originalMaterial)
     {
-        if (modelMaterials.TryGetValue((item, pistolMaterial), out var materials))
+        if (modelMaterials.TryGetValue((item, originalMaterial), out var materials))
             return materials;
 
         var parts = item.Model.Parts;
@@ -526,35 +526,35 @@ internal static class CustomItemVisuals
         var textureSlots = new List<string>();
         // One material per model part, in the order of the parts.
         for (var i = 0; i < parts.Count; i++)
-            array[i] = MakeModelMaterial(item, pistolMaterial, parts[i], i, textureSlots);
+            array[i] = MakeModelMaterial(item, originalMaterial, parts[i], i, textureSlots);
 
         // Logged once per cached set, to help when textures or colors don't show.
         {
-            var shader = pistolMaterial.shader;
+            var shader = originalMaterial.shader;
             var properties = new List<string>();
             for (var i = 0; i < shader.GetPropertyCount(); i++)
                 properties.Add($"{shader.GetPropertyName(i)} ({shader.GetPropertyType(i)})");
             Plugin.Log.LogInfo(
-                $"{item}: made {array.Length} model material(s) from '{pistolMaterial.name}' " +
+                $"{item}: made {array.Length} model material(s) from '{originalMaterial.name}' " +
                 $"(shader '{shader.name}'), " +
                 $"tint {(item.TintModel.Value && item.TintColor.HasValue ? "on" : "off")}. " +
                 $"Texture slots: {(textureSlots.Count > 0 ? string.Join(", ", textureSlots) : "none found")}. " +
                 $"Shader properties: {string.Join(", ", properties)}");
         }
 
-        modelMaterials[(item, pistolMaterial)] = array;
+        modelMaterials[(item, originalMaterial)] = array;
         return array;
     }
 
     /// <summary>
-    /// One material per model part: the pistol's shader, the part's texture, and — when
+    /// One material per model part: the original's shader, the part's texture, and — when
     /// TintModel is on and TintColor set — the tint. Otherwise the part's own file colors.
     /// </summary>
-    private static Material MakeModelMaterial(CustomItem item, Material pistolMaterial, ModelPart part, int index, List<string> textureSlots)
+    private static Material MakeModelMaterial(CustomItem item, Material originalMaterial, ModelPart part, int index, List<string> textureSlots)
     {
         // The copy keeps the original's shader and every property, so only the overrides below
         // differ from it.
-        var material = new Material(pistolMaterial);
+        var material = new Material(originalMaterial);
         material.name = $"{item.DisplayName} Model {index}";
 
         // Every common texture slot, so whatever the shader samples gets the custom texture.
@@ -574,7 +574,7 @@ internal static class CustomItemVisuals
             }
 
         if (item.TintModel.Value && item.TintColor is Color color)
-            TintMaterial(material, pistolMaterial, color);
+            TintMaterial(material, originalMaterial, color);
         else
         {
             // No tint: the part's own file color, onto every color slot (texture * color).
@@ -627,7 +627,7 @@ internal static class CustomItemVisuals
     /// </summary>
     private static bool loggedShaderInfo;
 
-    /// <summary>One-time list of the original pistol material's shader properties, for debugging new shaders.</summary>
+    /// <summary>One-time list of the original material's shader properties, for debugging new shaders.</summary>
     private static void LogShaderInfoOnce(Material original)
     {
         if (loggedShaderInfo)
