@@ -87,14 +87,14 @@ internal static class CustomItemVisuals
             var pixels = icon.GetPixels();
             for (var i = 0; i < pixels.Length; i++)
             {
-                var original2 = pixels[i];
-                var brightness = original2.r * 0.299f + original2.g * 0.587f + original2.b * 0.114f;
+                var pixel = pixels[i];
+                var brightness = pixel.r * 0.299f + pixel.g * 0.587f + pixel.b * 0.114f;
                 // Example with color (0.45, 0.8, 1): a white pixel (brightness 1) gets factor 1.35
                 // and becomes (0.61, 1.08, 1.35), while a black pixel gets 0.25 and becomes a dim
                 // (0.11, 0.2, 0.25). The lerp then keeps 15% of the original color.
                 var tinted = color * (0.25f + brightness * 1.10f);
-                tinted = Color.Lerp(original2, tinted, 0.85f);
-                tinted.a = original2.a;
+                tinted = Color.Lerp(pixel, tinted, 0.85f);
+                tinted.a = pixel.a;
                 pixels[i] = tinted;
             }
 
@@ -501,15 +501,15 @@ internal static class CustomItemVisuals
             return original;
         var key = (original, color);
         // The color is part of the key, so two items with different tints never share a copy.
-        if (tintMaterials.TryGetValue(key, out var gold))
-            return gold;
+        if (tintMaterials.TryGetValue(key, out var tinted))
+            return tinted;
 
-        gold = new Material(original);
-        gold.name = original.name + " (Tinted)";
-        TintMaterial(gold, original, color);
+        tinted = new Material(original);
+        tinted.name = original.name + " (Tinted)";
+        TintMaterial(tinted, original, color);
 
-        tintMaterials[key] = gold;
-        return gold;
+        tintMaterials[key] = tinted;
+        return tinted;
     }
 
     /// <summary>
@@ -598,22 +598,22 @@ internal static class CustomItemVisuals
     /// Sets the tint on every known color property the shader has, plus some metallic shine. If
     /// none of the color properties exist, the shader's properties are logged once.
     /// </summary>
-    private static void TintMaterial(Material gold, Material original, Color color)
+    private static void TintMaterial(Material material, Material original, Color color)
     {
         var tinted = false;
         // Every matching slot is set, not just the first, because a shader may mix several of
         // them.
         foreach (var slot in new[] { "_BaseColor", "_Color", "_MainColor", "_Tint", "_TintColor", "_Albedo" })
-            if (gold.HasProperty(slot))
+            if (material.HasProperty(slot))
             {
-                gold.SetColor(slot, color);
+                material.SetColor(slot, color);
                 tinted = true;
             }
 
-        if (gold.HasProperty("_Metallic"))
-            gold.SetFloat("_Metallic", 0.8f);
-        if (gold.HasProperty("_Smoothness"))
-            gold.SetFloat("_Smoothness", 0.7f);
+        if (material.HasProperty("_Metallic"))
+            material.SetFloat("_Metallic", 0.8f);
+        if (material.HasProperty("_Smoothness"))
+            material.SetFloat("_Smoothness", 0.7f);
 
         // Only when no color slot exists are the shader's properties logged, to show which names
         // it uses instead.
