@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using HarmonyLib;
 using UnityEngine;
 
 namespace MyMod;
@@ -558,7 +557,7 @@ internal static class CustomItemVisuals
         material.name = $"{item.DisplayName} Model {index}";
 
         // Every common texture slot, so whatever the shader samples gets the custom texture.
-        var texture = (Texture)(part.Texture ? part.Texture : Texture2D.whiteTexture);
+        var texture = part.Texture ? part.Texture : Texture2D.whiteTexture;
         foreach (var slot in new[] { "_BaseMap", "_MainTex", "_BaseColorMap", "_AlbedoMap", "_Albedo" })
             if (material.HasProperty(slot))
             {
