@@ -39,15 +39,13 @@ namespace MyMod
         // brightness and alpha; near-grey colors are only tinted halfway to the target.
         internal static Color ShiftColor(Color c, Color target)
         {
-            // Despite the t prefix, tSat and tVal are the source color's saturation and value; th
-            // and ts are the target's hue and saturation.
-            Color.RGBToHSV(c, out _, out float tSat, out float tVal);
-            Color.RGBToHSV(target, out float th, out float ts, out _);
+            Color.RGBToHSV(c, out _, out float saturation, out float value);
+            Color.RGBToHSV(target, out float targetHue, out float targetSaturation, out _);
             Color shifted;
             // Take target (0.4, 0.8, 1), saturation 0.6. A white spark with saturation 0 becomes
             // (0.7, 0.9, 1). Orange (1, 0.5, 0), with saturation 1 and value 1, takes the target
             // hue at saturation 0.8 and value 1.
-            if (tSat < 0.15f)
+            if (saturation < 0.15f)
             {
                 // A neutral spark stays a spark, just most of the way over to the target color.
                 shifted = c * Color.Lerp(Color.white, target, 0.5f);
@@ -55,7 +53,7 @@ namespace MyMod
             else
             {
                 // The in-between saturation keeps the original material's own look a little.
-                shifted = Color.HSVToRGB(th, Mathf.Lerp(tSat, ts, 0.5f), tVal);
+                shifted = Color.HSVToRGB(targetHue, Mathf.Lerp(saturation, targetSaturation, 0.5f), value);
             }
             // The multiply branch also blends the target's alpha in, so the source alpha is put
             // back here and fades keep their transparency.
