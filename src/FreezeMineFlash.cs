@@ -196,8 +196,7 @@ namespace MyMod
             float tmax = Mathf.Max(target.r, Mathf.Max(target.g, target.b), 0.01f);
             // For c = (1, 0.5, 0), lum = 0.5925. With target (0.4, 0.8, 1), tmax = 1, which gives
             // (0.237, 0.474, 0.5925) with the alpha kept.
-            Color shifted = new Color(lum * target.r / tmax, lum * target.g / tmax, lum * target.b / tmax, c.a);
-            return shifted;
+            return new Color(lum * target.r / tmax, lum * target.g / tmax, lum * target.b / tmax, c.a);
         }
     }
 
