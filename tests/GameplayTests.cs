@@ -1,5 +1,5 @@
 /*
- * Jobs 6, 7 and 11: planting and tossing the freeze mine, its freeze, and no use in the air.
+ * Planting and tossing the freeze mine, its freeze, and no use in the air.
  */
 using MyMod;
 using Xunit;

@@ -1,5 +1,5 @@
 /*
- * Jobs 3 and 4: the held freeze mine's light-blue tint, and the custom model in its place.
+ * The held freeze mine's light-blue tint, and the custom model in its place.
  */
 using System.IO;
 using System.Linq;

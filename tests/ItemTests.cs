@@ -1,5 +1,5 @@
 /*
- * Jobs 1, 2, 5 and 12: the plug-in's load, the give command, the icon, and F9.
+ * The plug-in's load, the give command, the icon, and F9.
  */
 using System;
 using System.IO;

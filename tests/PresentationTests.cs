@@ -1,5 +1,5 @@
 /*
- * Jobs 8, 9 and 10: the freeze mine's blue explosion and its sound, the blue flash and the blue
+ * The freeze mine's blue explosion and its sound, the blue flash and the blue
  * light, each against the landmine's or the option turned off.
  */
 using System.IO;
